@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MandelBrowser
+{
+    public partial class App : Application
+    {
+    }
+}
