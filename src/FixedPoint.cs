@@ -200,8 +200,9 @@ namespace MandelBrowser
 
         /// <summary>
         /// Sums partial products a[i]*b[k-i] into word k, so word k gathers all terms of weight
-        /// 2^(-64k); the second loop adds only the high-by-high part of the products that fall just
-        /// past the last word, so the lowest bits are truncated. Example: 0.5*0.5 with length 2
+        /// 2^(-64k); the second loop adds the high-by-high part and the two cross terms shifted down
+        /// 32 bits of the products that fall just past the last word, so only the lowest bits are
+        /// truncated. Example: 0.5*0.5 with length 2
         /// puts 2^63*2^63 = 2^126 into position 1, giving 0.25.
         /// </summary>
         public static FixedPoint operator *(FixedPoint a, FixedPoint b)
@@ -226,7 +227,7 @@ namespace MandelBrowser
                 ulong v2l = (val2 >> 0) & Mask32;
                 ulong v2h = (val2 >> 32);
 
-                Add(c.vals, length - 1, v1h * v2h);
+                Add(c.vals, length - 1, v1h * v2h + (v1h * v2l >> 32) + (v1l * v2h >> 32));
             }
             c.negative = (a.negative != b.negative);
             return c;

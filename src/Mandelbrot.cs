@@ -276,15 +276,16 @@ namespace MandelBrowser
     private ulong CountSmooth(double cx, double cy, ulong maxiter, out double alpha)
     {
       double zx, zy;
-      // CountZ returns 0 for points that never escape, so the +1 makes those 1; an escaped point
-      // that stopped at maxiter-1 becomes maxiter and is caught by the test below.
+      // CountZ returns 0 for points that never escape, so the +1 makes those 1; they and an
+      // escaped point that stopped at maxiter-1, which becomes maxiter, are caught by the test
+      // below.
       ulong count = CountZ(cx, cy, maxiter, out zx, out zy) + 1;
       // Now do the alpha
 
       double zx2 = zx * zx;
       double zy2 = zy * zy;
 
-      if (count >= maxiter)
+      if (count == 1 || count >= maxiter)
       {
         alpha = 0.0;
         return 0;
@@ -419,13 +420,11 @@ namespace MandelBrowser
       dre = (Right - Left) / w;
       double dim = (Top - Bottom) / h;
 
-      // Rounds the width down to even, since pixels go in pairs; with an odd width the last column
-      // is never written.
-      int end = w & (~1);
-
       for (int im_start = 0; im_start < h; im_start++)
       {
-        for (int re_start = 0; re_start < end; re_start += 2)
+        // Pixels go in pairs; with an odd width the last pair's second pixel is computed but not
+        // written.
+        for (int re_start = 0; re_start < w; re_start += 2)
         {
           ulong couna, countb;
           Count2(mid + dre*re_start, im + dim*im_start, mid + dre*(re_start + 1), im + dim*im_start, maxiter, out couna, out countb);
@@ -438,7 +437,7 @@ namespace MandelBrowser
           int* pixelb = (int*)((byte*)buffer + stride*im_start + re_start*4 + 4);
 
           *(pixela) = colA;
-          *(pixelb) = colB;
+          if (re_start + 1 < w) *(pixelb) = colB;
         }
       }
     }
@@ -668,11 +667,11 @@ namespace MandelBrowser
       double x = (Right - Left)/w;
       double y = (Top - Bottom)/h;
 
-      // Each task renders a band of this many rows. Bands cover only h/rows*rows rows, so with h =
-      // 605 the last 5 rows are not drawn.
+      // Each task renders a band of this many rows. The last band may reach past h, e.g. with h =
+      // 605 it computes 5 rows beyond the image, which are not drawn.
       int rows = 10; // Number of rows each thread should process
 
-      Parallel.For(0, h/rows, row =>
+      Parallel.For(0, (h + rows - 1)/rows, row =>
                                 {
                                   int realrow = row*rows;
                                   // Each task has its own count buffer, so tasks share nothing but
@@ -684,7 +683,7 @@ namespace MandelBrowser
                                   DLLBrot.RenderSSEDbl(Left, im + y*realrow, Right, im + y*(realrow + rows - 1), w, rows, maxiter, image);
                                   
                                   // Colour
-                                  for (int im_start = 0; im_start < rows; im_start++)
+                                  for (int im_start = 0; im_start < rows && realrow + im_start < h; im_start++)
                                   {
                                     for (int re_start = 0; re_start < w; re_start++)
                                     {
