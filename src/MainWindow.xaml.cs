@@ -110,6 +110,7 @@ namespace MandelBrowser
             int s = (int)Math.Min(backPanel.ActualWidth, backPanel.ActualHeight);
             image.Width = s;
             image.Height = s;
+            Render();
         }
 
         /// <summary>
@@ -228,12 +229,12 @@ namespace MandelBrowser
                 // The mouse position is passed as a fraction of the image (0..1 on each axis), so
                 // the point under the cursor is used as the zoom centre. 1.5 and 2/3 undo each
                 // other, so one notch in and one out return to the same zoom.
-                mandelbrot.ScaleAt(1.5, 1.5, e.GetPosition(image).X / image.Width, e.GetPosition(image).Y / image.Height);   // Zoom in, centred around current mouse position
+                mandelbrot.ScaleAt(2.0 / 3.0, 2.0 / 3.0, e.GetPosition(image).X / image.Width, e.GetPosition(image).Y / image.Height);   // Zoom in, centred around current mouse position
                 Render();
             }
             else // Zoom Out
             {
-                mandelbrot.ScaleAt(2.0 / 3.0, 2.0 / 3.0, e.GetPosition(image).X / image.Width, e.GetPosition(image).Y / image.Height);  // Zoom out, centred around current mouse position
+                mandelbrot.ScaleAt(1.5, 1.5, e.GetPosition(image).X / image.Width, e.GetPosition(image).Y / image.Height);  // Zoom out, centred around current mouse position
                 Render();
             }
         }
@@ -338,7 +339,6 @@ namespace MandelBrowser
 
             // (Re)create bitmap whenever Window size changes
             if (w*h>0) bitmap = new WriteableBitmap(w, h, 96, 96, PixelFormats.Bgr32, null);
-            Render();
         }
 
         private void iterSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
