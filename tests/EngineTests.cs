@@ -8,13 +8,19 @@ namespace MandelBrowser.Tests
         const int Unwritten = 0x123456;
         const ulong MaxIter = 100;
 
-        static unsafe int[] Render(Mandelbrot m, Mandelbrot.RenderType type, int w, int h, ulong maxiter = MaxIter)
+        // Parsed from its name as the window does with the engine box's choice.
+        static Mandelbrot.RenderType Engine(string name)
+        {
+            return (Mandelbrot.RenderType)Enum.Parse(typeof(Mandelbrot.RenderType), name);
+        }
+
+        static unsafe int[] Render(Mandelbrot m, Mandelbrot.RenderType type, int w, int h)
         {
             int[] pixels = new int[w * h];
             for (int i = 0; i < pixels.Length; i++)
                 pixels[i] = Unwritten;
             fixed (int* p = pixels)
-                m.Render(w, h, (IntPtr)p, w * 4, maxiter, type);
+                m.Render(w, h, (IntPtr)p, w * 4, MaxIter, type);
             return pixels;
         }
 
@@ -36,8 +42,7 @@ namespace MandelBrowser.Tests
         [InlineData("CSharpSmooth")]
         public void CSharpEnginesPaintTheSetBlackAndEscapesInTheirCountsColour(string name)
         {
-            // Parsed from its name as the window does with the engine box's choice.
-            Mandelbrot.RenderType type = (Mandelbrot.RenderType)Enum.Parse(typeof(Mandelbrot.RenderType), name);
+            Mandelbrot.RenderType type = Engine(name);
             // Pixel (0, 0) is c = -0.5, inside; pixel (1, 0) is c = 1, whose |z| passes 2 at the third test.
             Mandelbrot m = new Mandelbrot() { Left = -0.5, Right = 2.5, Bottom = 0, Top = 1 };
             int[] pixels = Render(m, type, 2, 1);
@@ -65,8 +70,7 @@ namespace MandelBrowser.Tests
         [InlineData("CSharp2")]
         public void DoubleEnginesAgreeWithCSharpOnEveryPixel(string name)
         {
-            // Parsed from its name as the window does with the engine box's choice.
-            Mandelbrot.RenderType type = (Mandelbrot.RenderType)Enum.Parse(typeof(Mandelbrot.RenderType), name);
+            Mandelbrot.RenderType type = Engine(name);
             Mandelbrot m = new Mandelbrot();
             Assert.Equal(Render(m, Mandelbrot.RenderType.CSharp, 61, 47), Render(m, type, 61, 47));
         }
@@ -78,8 +82,7 @@ namespace MandelBrowser.Tests
         [InlineData("CSharpSmooth")]
         public void OtherEnginesAgreeWithCSharpOnInsideAndOutside(string name)
         {
-            // Parsed from its name as the window does with the engine box's choice.
-            Mandelbrot.RenderType type = (Mandelbrot.RenderType)Enum.Parse(typeof(Mandelbrot.RenderType), name);
+            Mandelbrot.RenderType type = Engine(name);
             Mandelbrot m = new Mandelbrot();
             int[] expected = Render(m, Mandelbrot.RenderType.CSharp, 61, 47);
             int[] pixels = Render(m, type, 61, 47);
@@ -100,8 +103,7 @@ namespace MandelBrowser.Tests
         [InlineData("NULL")]
         public void NativeEnginesGiveTheCountsOfTheCSharpEngine(string name)
         {
-            // Parsed from its name as the window does with the engine box's choice.
-            Mandelbrot.RenderType type = (Mandelbrot.RenderType)Enum.Parse(typeof(Mandelbrot.RenderType), name);
+            Mandelbrot.RenderType type = Engine(name);
             const int w = 61, h = 47;
             Mandelbrot m = new Mandelbrot();
             int[] pixels = Render(m, type, w, h);
