@@ -311,6 +311,8 @@ namespace MandelBrowser
                     lo = val & Mask32;
                     hi = (val >> 32) & Mask32;
                 }
+                else
+                    break;
             } while (carry != 0);
             if (carry != 0)
                 throw new OverflowException("Overflow in FixedPoint Add");
@@ -399,12 +401,13 @@ namespace MandelBrowser
         }
         /// <summary>
         /// Converts b at a's length; for two negatives the larger magnitude is the smaller value.
+        /// With opposite signs the negative one is smaller unless both are zero.
         /// </summary>
         public static bool operator <(FixedPoint a, long b)
         {
             FixedPoint tmp = new FixedPoint((double)b, a.Length);
             if (a.negative != tmp.negative)
-                return a.negative;
+                return a.negative && !(a.IsZero() && tmp.IsZero());
             if (!a.negative)
                 return Compare(a.vals, tmp.vals) < 0;
             return Compare(a.vals, tmp.vals) > 0;

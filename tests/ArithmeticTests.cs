@@ -44,6 +44,7 @@ namespace MandelBrowser.Tests
             Assert.Throws<OverflowException>(() => new FixedPoint(1e17, 2));
             FixedPoint big = new FixedPoint(7e16, 2);
             Assert.Throws<OverflowException>(() => big * big);
+            Assert.Throws<OverflowException>(() => new FixedPoint(4294967295.0, 2) * new FixedPoint(8589934591.0, 2));
             Assert.Throws<IndexOutOfRangeException>(() => new FixedPoint(1, 2) + new FixedPoint(1, 3));
             Assert.Throws<IndexOutOfRangeException>(() => new FixedPoint(1, 2) - new FixedPoint(1, 3));
             Assert.Throws<IndexOutOfRangeException>(() => new FixedPoint(1, 2) * new FixedPoint(1, 3));
