@@ -412,7 +412,7 @@ namespace MandelBrowser
 
     private unsafe void RenderCSharp2(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      double mid = Left;
+      double re = Left;
       double dre;
       double im = Bottom;
 
@@ -426,11 +426,11 @@ namespace MandelBrowser
         // written.
         for (int re_start = 0; re_start < w; re_start += 2)
         {
-          ulong couna, countb;
-          Count2(mid + dre*re_start, im + dim*im_start, mid + dre*(re_start + 1), im + dim*im_start, maxiter, out couna, out countb);
+          ulong counta, countb;
+          Count2(re + dre*re_start, im + dim*im_start, re + dre*(re_start + 1), im + dim*im_start, maxiter, out counta, out countb);
 
           // Map the count onto palette colour
-          int colA = Color(couna);
+          int colA = Color(counta);
           int colB = Color(countb);
 
           int* pixela = (int*)((byte*)buffer + stride*im_start + re_start*4);
@@ -444,7 +444,7 @@ namespace MandelBrowser
 
     private unsafe void RenderCSharpPrecise(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      DoubleDouble mid = new DoubleDouble(Left);
+      DoubleDouble re = new DoubleDouble(Left);
       DoubleDouble dre = new DoubleDouble(Right - Left);
       DoubleDouble im = new DoubleDouble(Bottom);
       DoubleDouble dim = new DoubleDouble(Top - Bottom);
@@ -457,7 +457,7 @@ namespace MandelBrowser
         for (int re_start = 0; re_start < w; re_start++)
         {
           // Get the number of iterations for this point
-          ulong count = CountDouble(mid + dre*re_start, im + dim*im_start, maxiter);
+          ulong count = CountDouble(re + dre*re_start, im + dim*im_start, maxiter);
 
           // Map the count onto palette colour
           int colA = Color(count);
@@ -471,7 +471,7 @@ namespace MandelBrowser
 
     private unsafe void RenderCSharpFixed(int w, int h, IntPtr buffer, int stride, ulong maxiter, int len)
     {
-      FixedPoint mid = new FixedPoint(Left, len);
+      FixedPoint re = new FixedPoint(Left, len);
       FixedPoint dre = new FixedPoint(Right - Left, len);
       FixedPoint im = new FixedPoint(Bottom, len);
       FixedPoint dim = new FixedPoint(Top - Bottom, len);
@@ -486,7 +486,7 @@ namespace MandelBrowser
         for (int re_start = 0; re_start < w; re_start++)
         {
           // Get the number of iterations for this point
-          ulong count = CountFixed(mid + dre*(long)re_start, im + dim*(long)im_start, maxiter);
+          ulong count = CountFixed(re + dre*(long)re_start, im + dim*(long)im_start, maxiter);
 
           // Map the count onto palette colour
           int colA = Color(count);
@@ -500,7 +500,7 @@ namespace MandelBrowser
 
     private void RenderCSharpPreciseParallel(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      DoubleDouble mid = new DoubleDouble(Left);
+      DoubleDouble re = new DoubleDouble(Left);
       DoubleDouble dre = new DoubleDouble(Right - Left);
       DoubleDouble im = new DoubleDouble(Bottom);
       DoubleDouble dim = new DoubleDouble(Top - Bottom);
@@ -513,7 +513,7 @@ namespace MandelBrowser
           for (int j = 0; j < h; j++)
           {
             // Get the number of iterations for this point
-            ulong count = CountDouble(mid + dre*i, im + dim*j, maxiter);
+            ulong count = CountDouble(re + dre*i, im + dim*j, maxiter);
 
             unsafe
             {
@@ -530,7 +530,7 @@ namespace MandelBrowser
 
     private unsafe void RenderCSharpSmooth(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      double mid = Left;
+      double re = Left;
       double dre;
       double im = Bottom;
 
@@ -543,7 +543,7 @@ namespace MandelBrowser
         for (int im_start = 0; im_start < h; im_start++)
         {
           double alpha;
-          ulong count = CountSmooth(mid + dre*re_start, im + dim*im_start, maxiter, out alpha);
+          ulong count = CountSmooth(re + dre*re_start, im + dim*im_start, maxiter, out alpha);
 
           // Map the count onto a consistent colour map
           int colA = ColorSmooth(count, alpha);
@@ -557,7 +557,7 @@ namespace MandelBrowser
     
     private unsafe void RenderCSharpBinary(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      double mid = Left;
+      double re = Left;
       double dre;
       double im = Bottom;
 
@@ -571,7 +571,7 @@ namespace MandelBrowser
         {
           // Get the number of iterations for this point
           double zx, zy;
-          ulong count = CountZ(mid + dre*re_start, im + dim*im_start, maxiter, out zx, out zy);
+          ulong count = CountZ(re + dre*re_start, im + dim*im_start, maxiter, out zx, out zy);
 
           // Map the count onto a consistent colour map
           int colA = ColorBinary(zx, zy);
@@ -584,7 +584,7 @@ namespace MandelBrowser
 
     private unsafe void RenderCSharp(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      double mid = Left;
+      double re = Left;
       double dre;
       double im = Bottom;
       
@@ -597,7 +597,7 @@ namespace MandelBrowser
         for (int im_start = 0; im_start < h; im_start++)
         {
           // Get the number of iterations for this point
-          ulong count = Count(mid + dre*re_start, im + dim*im_start, maxiter);
+          ulong count = Count(re + dre*re_start, im + dim*im_start, maxiter);
 
           // Map the count onto a consistent colour map
           int colA = Color(count);
@@ -610,7 +610,7 @@ namespace MandelBrowser
 
     private void RenderCSharpParallel(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      double mid = Left;
+      double re = Left;
       double im = Bottom;
       double x = (Right - Left)/w;
       double y = (Top - Bottom)/h;
@@ -622,7 +622,7 @@ namespace MandelBrowser
                            for (int j = 0; j < h; j++)
                            {
                              // Get the number of iterations for this point
-                             ulong count = Count(mid + x*i, im + y*j, maxiter);
+                             ulong count = Count(re + x*i, im + y*j, maxiter);
 
                              unsafe
                              {
@@ -662,7 +662,7 @@ namespace MandelBrowser
     // Render using SSE double type
     private unsafe void RenderSSEDblParallel(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      double mid = Left;
+      double re = Left;
       double im = Bottom;
       double x = (Right - Left)/w;
       double y = (Top - Bottom)/h;
