@@ -301,12 +301,10 @@ namespace MandelBrowser
 
             c = x.hi * x.hi;
 
-            a = (a * a - c) + 2.000000f * a * b + b * b + 2.000000f * x.hi * x.lo;
+            a = (a * a - c) + 2.0 * a * b + b * b + 2.0 * x.hi * x.lo;
 
 
-            DoubleDouble w = new DoubleDouble(c + a, a + (c - (c + a)));
-
-            return w;
+            return new DoubleDouble(c + a, a + (c - (c + a)));
         }
 
 

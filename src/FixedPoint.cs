@@ -451,7 +451,7 @@ namespace MandelBrowser
             tmp[0] = 0;
             while (tmp != 0)
             {
-                tmp *= (long)1000000000;
+                tmp *= 1000000000L;
                 sb.Append(tmp[0].ToString("D9"));
                 tmp[0] = 0;
             }
@@ -460,7 +460,7 @@ namespace MandelBrowser
         public static void Test()
         {
             FixedPoint x = new FixedPoint(1.2345, 2);
-            x *= (long)2;
+            x *= 2L;
             Debug.WriteLine("2.469=" + x);
             Debug.WriteLine("4.938=" + (x + x));
             Debug.WriteLine("-2.469=" + (-x));

@@ -94,8 +94,7 @@ namespace MandelBrowser
         {
             // scaling factors to produce transformation for needed depth
             double cy = 0;
-            // t is never used.
-            double cx, scaleFactorX, scaleFactorY, t;
+            double cx, scaleFactorX, scaleFactorY;
 
             cy = Bottom;
             scaleFactorX = (Right - Left) / w;
@@ -111,7 +110,7 @@ namespace MandelBrowser
                     // Points that escaped the set are coloured blue, 
                     // points inside the set are coloured white. 
                     int color = c > 0 ? 0xFF : 0xFFFFFF;
-                    *((int*)(buffer + stride * j + i * 4)) = (int)color;
+                    *((int*)(buffer + stride * j + i * 4)) = color;
                 } // end for (j...
             } // end for (i...
         }

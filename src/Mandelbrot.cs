@@ -405,9 +405,7 @@ namespace MandelBrowser
       int gd = (int) (alpha*c2g + invalpha*c1g);
       int bd = (int) (alpha*c2b + invalpha*c1b);
 
-      int c3 = ((rd << 16) | (gd << 8) | bd);
-
-      return c3;
+      return ((rd << 16) | (gd << 8) | bd);
     }
 
     private unsafe void RenderCSharp2(int w, int h, IntPtr buffer, int stride, ulong maxiter)
@@ -662,7 +660,6 @@ namespace MandelBrowser
     // Render using SSE double type
     private unsafe void RenderSSEDblParallel(int w, int h, IntPtr buffer, int stride, ulong maxiter)
     {
-      double re = Left;
       double im = Bottom;
       double x = (Right - Left)/w;
       double y = (Top - Bottom)/h;
