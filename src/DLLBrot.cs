@@ -4,8 +4,8 @@ namespace MandelBrowser
 {
     /// <summary>
     /// Native renderers sharing one signature: the rectangle (x1, y1)-(x2, y2) in the complex
-    /// plane, the pixel size, an iteration limit, and an image array the caller allocates,
-    /// presumably width*height entries, that receives one count per pixel.
+    /// plane, the pixel size, an iteration limit, and an image array of width*height entries,
+    /// allocated by the caller, that receives one count per pixel.
     /// </summary>
     class DLLBrot
     {
